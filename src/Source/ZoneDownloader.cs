@@ -101,8 +101,6 @@ namespace Central
                 return;
             }
 
-            nextpeer();
-
             // retrieve zone list from current zone
             conn = new Core(ConnectionMode.Ctos, EncryptionType.VIE);
             conn.SendConnection(EncryptionType.VIE);
@@ -197,6 +195,7 @@ namespace Central
                     if (incoming[0] == 0x01)
                     {
                         ProcessZoneList(incoming);
+                        nextpeer();
                         Stop() ;
                     }
                 }

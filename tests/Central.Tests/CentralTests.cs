@@ -163,9 +163,11 @@ namespace Central.Tests
             }
         }
 
-        // Job 6: a peer's list is added, but a password-protected zone is not overwritten
+        // Job 6: a download skips a peer that is down, and adds the next peer's list,
+        // but a password-protected zone is not overwritten. Peers: 127.0.0.1, localhost
+        // (a reply to 127.0.0.2 would come from 127.0.0.1, so it can't stand for a second peer)
         [Fact]
-        public void DownloadAddsPeerZonesButKeepsProtectedOnes()
+        public void DownloadMovesPastADownPeerAndKeepsProtectedZones()
         {
             ZoneListener peer = new ZoneListener();
             peer.AddZones(new List<Zone> { ZoneAt(5000, "Guarded", "", "theirs"), ZoneAt(5002, "Shared", "", "from peer") });
@@ -173,12 +175,16 @@ namespace Central.Tests
             ours.AddZones(new List<Zone> { ZoneAt(6000, "Guarded", "pw", "mine") });
             ZoneDownloader downloader = new ZoneDownloader(ours);
 
+            downloader.Start();
+            Assert.True(WaitFor(() => Logged().Contains("Download Complete")));
+            Assert.Contains("Download Failed at: 127.0.0.1 ", Logged());
+
             ClientListener clients = StartClients(peer);
             try
             {
                 downloader.Start();
-                Assert.True(WaitFor(() => Logged().Contains("Download Complete")));
-                Assert.Contains("Using Peer: 127.0.0.1", Logged());
+                Assert.True(WaitFor(() => Logged().Split("Download Complete").Length == 3));
+                Assert.Contains("Using Peer: localhost", Logged());
                 string[] lines = Stats(ours);
                 Assert.Contains("127.0.0.1\t6000\t100\t1\tGuarded\tmine", lines);
                 Assert.Contains("127.0.0.1\t5002\t100\t1\tShared\tfrom peer", lines);
