@@ -96,9 +96,10 @@ namespace Central
                         }
                     }
                 }
-                catch (System.Net.Sockets.SocketException)
+                catch (System.Net.Sockets.SocketException se)
                 {
-                    if (running)
+                    // a reset is a client gone away from an earlier send, not an error of the server
+                    if (running && se.SocketErrorCode != SocketError.ConnectionReset)
                     {
                         throw;
                     }

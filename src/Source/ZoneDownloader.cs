@@ -184,7 +184,18 @@ namespace Central
                 {
                     yield = false;
 
-                    client.Send(outgoing.ToArray(),outgoing.Length);
+                    try
+                    {
+                        client.Send(outgoing.ToArray(),outgoing.Length);
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        // Stop has closed the client: the loop ends
+                    }
+                    catch (SocketException)
+                    {
+                        // the peer has gone: the download thread's receive fails or times out, and stops the download
+                    }
                 }
 
                 Message incoming = conn.NextIn();
@@ -223,8 +234,15 @@ namespace Central
 
         public void Dispose() 
         {
-            client.Close();
-            conn.Dispose();
+            if (client != null)
+            {
+                client.Close();
+            }
+
+            if (conn != null)
+            {
+                conn.Dispose();
+            }
 
             GC.SuppressFinalize(this);
         }

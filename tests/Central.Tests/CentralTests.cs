@@ -173,6 +173,7 @@ namespace Central.Tests
             peer.AddZones(new List<Zone> { ZoneAt(5000, "Guarded", "", "theirs"), ZoneAt(5002, "Shared", "", "from peer") });
             ZoneListener ours = new ZoneListener();
             ours.AddZones(new List<Zone> { ZoneAt(6000, "Guarded", "pw", "mine") });
+            new ZoneDownloader(ours).Dispose(); // before any download
             ZoneDownloader downloader = new ZoneDownloader(ours);
 
             downloader.Start();
@@ -193,6 +194,23 @@ namespace Central.Tests
             {
                 clients.Stop();
             }
+
+            // the next peer goes away in the middle of its list: the download fails, and the process stays up
+            UdpClient leaving = new UdpClient(new IPEndPoint(IPAddress.Loopback, ClientListener.CLIENT_PORT));
+            leaving.Client.ReceiveTimeout = 5000;
+            downloader.Start();
+            IPEndPoint from = null;
+            Core leavingCore = new Core();
+            leavingCore.NewMessage(new Message(leaving.Receive(ref from)));
+            leavingCore.SendStream(new Message(new byte[25 * Core.STREAM_PIECE + 1]));
+            for (int i = 0; i < 26; i++)
+            {
+                byte[] packet = leavingCore.NextOut().ToArray();
+                leaving.Send(packet, packet.Length, from);
+            }
+            leaving.Close();
+            Assert.True(WaitFor(() => Logged().Split("Download Complete").Length == 4));
+            Assert.Equal(3, Logged().Split("Download Failed at: 127.0.0.1 ").Length);
         }
 
         // Job 7: every zone is pinged on its port + 1; an answer sets the count, silence keeps it
