@@ -197,14 +197,14 @@ namespace Central
 
             while (running)
             {
-                byte[] photon = new byte[1500];
-                int photonsize = 0;
+                byte[] bytes = new byte[1500];
+                int length = 0;
 
                 EndPoint clientEndpoint = new IPEndPoint(IPAddress.Any, 0);
 
                 try
                 {
-                    photonsize = server.ReceiveFrom(photon, ref clientEndpoint);
+                    length = server.ReceiveFrom(bytes, ref clientEndpoint);
                 }
                 catch (SocketException se)
                 {
@@ -214,11 +214,11 @@ namespace Central
                     }
                 }
 
-                Array.Resize(ref photon, photonsize);
-                Message msg = new Message(photon);
+                Array.Resize(ref bytes, length);
+                Message msg = new Message(bytes);
                 
 
-                if (photonsize >= 95)
+                if (length >= 95)
                 {
                     IPEndPoint Location = new IPEndPoint(((IPEndPoint)clientEndpoint).Address, msg.UInt16LE(4));
 
@@ -245,7 +245,7 @@ namespace Central
                         }
                     }
                 }
-                else if (photonsize == 4)
+                else if (length == 4)
                 {
                     // handle ping
                     msg.InsertDWord(1);
