@@ -90,7 +90,7 @@ namespace Central
                 client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 4000); 
 
 
-                client.Connect(directoryServerPeers[currentPeer], 4990);
+                client.Connect(directoryServerPeers[currentPeer], ClientListener.CLIENT_PORT);
                 Logger.Log('I', "ZoneDownloader", "Using Peer: {0}", directoryServerPeers[currentPeer]);
             }
             catch (SocketException se)
@@ -175,7 +175,7 @@ namespace Central
                 {
                     conn.SendSync();
                     // send zonelist request
-                    conn.SendReliable(new Message(new byte [] { CLIENT_LIST_RESPONSE, 0x00, 0x00, 0x00, 0x00 }));
+                    conn.SendReliable(new Message(new byte [] { ClientListener.CLIENT_LIST_REQUEST, 0x00, 0x00, 0x00, 0x00 }));
                     sendRequest = false;
                 }
 
@@ -203,7 +203,7 @@ namespace Central
                 {
                     yield = false;
 
-                    if (incoming[0] == 0x01)
+                    if (incoming[0] == CLIENT_LIST_RESPONSE)
                     {
                         ProcessZoneList(incoming);
                         nextpeer();
