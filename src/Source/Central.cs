@@ -115,9 +115,9 @@ namespace Central
                 string[] l = Line.Split('|');
                 System.Net.IPEndPoint location = new System.Net.IPEndPoint(System.Net.IPAddress.Parse(l[1]), Int32.Parse(l[2]));
 
-                Zone LinezZone = new Zone(location, 100, 1, 134, l[0], "", l[3]);
+                Zone LineZone = new Zone(location, 100, 1, 134, l[0], "", l[3]);
 
-                staticZoneList.Add(LinezZone);
+                staticZoneList.Add(LineZone);
             }
 
             Logger.Log('I', "Central", "Loaded {0} zones from {1}", Count, ConfigurationManager.AppSettings["StartupFile"]);
