@@ -26,10 +26,10 @@ namespace Central
         private System.Timers.Timer CleanDisconnectedClientsTimer;
         private object _lockClients = new object();
 
-        public ClientListener(ZoneListener zoneList)
+        public ClientListener(ZoneListener zlistener)
         {
             server = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            zoneListener = zoneList;
+            zoneListener = zlistener;
 
             NetThread = new Thread(NetRun);
 
@@ -88,7 +88,7 @@ namespace Central
                         }
                         else
                         {
-                            Logger.Log('I', "ClientListener", "Download Started from: {0}", (IPEndPoint)clientEndpoint);
+                            Logger.Log('I', "ClientListener", "Download Started from: {0}", clientEndpoint);
                             // not known add a new client
                             Connection c = new Connection((IPEndPoint)clientEndpoint, ConnectionMode.Stoc, EncryptionType.VIE);
                             c.NewMessage(msg); // assume a connection start packet (vie) for simplicity
