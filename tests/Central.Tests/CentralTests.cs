@@ -36,7 +36,7 @@ namespace Central.Tests
             Logger.CloseLog("Test");
         }
 
-        // Job 1 and 5: the built program, started as a user would, with its own settings and startup file
+        // The built program, started as a user would, with its own settings and startup file
         [Fact]
         public void ProgramServesItsStartupZonesAndReloadsThemBeforeEachDownload()
         {
@@ -81,7 +81,7 @@ namespace Central.Tests
             }
         }
 
-        // Job 2: zone registration on 4991
+        // Zone registration on 4991
         [Fact]
         public void ZoneRegistersAndOnlyItsPasswordUpdatesIt()
         {
@@ -107,7 +107,7 @@ namespace Central.Tests
             }
         }
 
-        // Job 3: a 4-byte ping on 4991 comes back behind the DWord 1
+        // A 4-byte ping on 4991 comes back behind the DWord 1
         [Fact]
         public void ZoneListenerAnswersPing()
         {
@@ -126,7 +126,7 @@ namespace Central.Tests
             }
         }
 
-        // Job 4: the zone list on 4990, as a stream, filtered by player count
+        // The zone list on 4990, as a stream, filtered by player count
         [Fact]
         public void ClientGetsTheZonesOfItsPlayerRangeAsOneStream()
         {
@@ -163,7 +163,7 @@ namespace Central.Tests
             }
         }
 
-        // Job 6: a download skips a peer that is down, and adds the next peer's list,
+        // A download skips a peer that is down, and adds the next peer's list,
         // but a password-protected zone is not overwritten. Peers: 127.0.0.1, localhost
         // (a reply to 127.0.0.2 would come from 127.0.0.1, so it can't stand for a second peer)
         [Fact]
@@ -213,7 +213,7 @@ namespace Central.Tests
             Assert.Equal(3, Logged().Split("Download Failed at: 127.0.0.1 ").Length);
         }
 
-        // Job 7: every zone is pinged on its port + 1; an answer sets the count, silence keeps it
+        // Every zone is pinged on its port + 1; an answer sets the count, silence keeps it
         [Fact]
         public void StatsStoreAnsweredCountsAndKeepTheRest()
         {
